@@ -119,6 +119,7 @@ namespace PackageIt
         public void ClearDirectories()
         {
             _directoriesToAdd.Clear();
+            _filesToAdd.Clear();
             _directoriesToExclude.Clear();
             _filesToArchive.Clear();
             _logError.Clear();
