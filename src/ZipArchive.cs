@@ -334,26 +334,27 @@ namespace PackageIt
             }
             
             String sDir = saveDirectory;
+            // Only at the top level is the folder's own name appended to the base path, taken
+            // from the folder itself so that it is there even when the folder holds no files.
+            // Example: base "Backup" and folder C:\Data give entries like "Backup\Data\a.txt".
+            // Deeper levels get their path from the caller.
+            if (isRootLevel)
+            {
+                if (saveDirectory == "")
+                {
+                    sDir = root.Name;
+                }
+                else
+                {
+                    sDir = saveDirectory + @"\" + root.Name;
+                }
+            }
             // Subfolders are walked only when the file listing succeeded, so an unreadable folder
             // is skipped together with everything below it.
             if (aryFile != null)
             {
                 foreach (FileInfo fi in aryFile)
                 {
-                    // Only at the top level is the folder's own name appended to the base path.
-                    // Example: base "Backup" and folder C:\Data give entries like
-                    // "Backup\Data\a.txt". Deeper levels get their path from the caller.
-                    if (isRootLevel)
-                    {
-                        if (saveDirectory == "")
-                        {
-                            sDir = fi.Directory.Name;
-                        }
-                        else
-                        {
-                            sDir = saveDirectory + @"\" + fi.Directory.Name;
-                        }
-                    }
                     try
                     {
                         // A second mapping for the same full path throws ArgumentException. The

@@ -104,6 +104,20 @@ namespace PackageIt.Tests
             Assert.Equal("B", entries["Backup/Data/sub/b.txt"]);
         }
 
+        [Theory]
+        [InlineData("", "OnlySub/inner/c.txt")]
+        [InlineData("Backup", "Backup/OnlySub/inner/c.txt")]
+        public void AddDirectory_FolderWithOnlySubfoldersKeepsItsName(String basePath, String expectedEntry)
+        {
+            WriteFile(@"OnlySub/inner/c.txt", "C");
+            ZipArchive zip = new ZipArchive(ZipPath());
+            zip.AddDirectory(Folder("OnlySub"), basePath);
+
+            Run(zip);
+
+            Assert.Equal(new[] { expectedEntry }, ReadZip(ZipPath()).Keys);
+        }
+
         [Fact]
         public void AddFile_PacksAtRootOrUnderBaseAndFolderEntryWins()
         {
