@@ -14,6 +14,7 @@ namespace PackageIt
         #region Private Fields
         private FileInfo _zipLocation;
         private bool _diskfullError;
+        private bool _zipError;
         private bool _isVista;
         #endregion
 
@@ -147,6 +148,14 @@ namespace PackageIt
             _isProcessing = false;
 
             ZipArchiveResult result = ZipArchiveResult.Ok;
+            // An exception that left DoWork means the archive was not written or not finished.
+            if (e.Error != null)
+            {
+                _logError.Add(e.Error.Message);
+                result = ZipArchiveResult.Error;
+            }
+            if (_zipError)
+                result = ZipArchiveResult.Error;
             if (_diskfullError)
                 result = ZipArchiveResult.DiskFullError;
 
@@ -170,6 +179,7 @@ namespace PackageIt
         private void ZipArchiveNow()
         {
             DateTime sTime = DateTime.Now;
+            _zipError = false;
 
             // Settings are copied once, so changes made during a run do not affect it.
             int bufferSize = BufferSize;
@@ -192,13 +202,15 @@ namespace PackageIt
             try
             {
                 // FileMode.Create truncates an existing archive at this path. Only a missing
-                // directory is caught here, and in that case no archive is written.
+                // directory is caught here, and in that case no archive is written; any other
+                // failure leaves DoWork and reaches RunWorkerCompleted as e.Error.
                 fileWriter = new FileStream(_zipLocation.FullName, FileMode.Create, FileAccess.Write);
             }
             catch (DirectoryNotFoundException e)
             {
                 _logError.Add("Could not create Package (Directory Not Found). See following Error.");
                 _logError.Add(e.Message);
+                _zipError = true;
                 return;
             }
             ZipOutputStream zipOutStr = new ZipOutputStream(fileWriter);
@@ -225,10 +237,11 @@ namespace PackageIt
                 if (_backgroundWorker.CancellationPending)
                     break;
 
+                FileStream fileReader = null;
                 try
                 {
                     // by passing FileAccess.Read to the FIleStream we allow multiple app to read the same file
-                    FileStream fileReader = new FileStream(kvp.Key, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                    fileReader = new FileStream(kvp.Key, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     // The buffer size comes from BufferSize at the time the run started.
                     byte[] buffer = new byte[bufferSize];
                     ZipEntry entry = new ZipEntry(kvp.Value);
@@ -243,18 +256,30 @@ namespace PackageIt
                         sourceReadBytes = fileReader.Read(buffer, 0, buffer.Length);
                         zipOutStr.Write(buffer, 0, sourceReadBytes);
                     } while (sourceReadBytes > 0);
-                    fileReader.Close();
                 }
                 catch (IOException e)
                 {
                     _logError.Add(e.Message);
 
-                    // The disk-full case is recognised only by this exact message text; any other
+                    // The disk-full case is recognised by its Win32 error code (ERROR_DISK_FULL),
+                    // which unlike the message text is the same in every language; any other
                     // IOException is logged and the loop moves on to the next file.
-                    if (e.Message == "There is not enough space on the disk.\r\n")
+                    if (e.HResult == unchecked((Int32)0x80070070))
                     {
                         _diskfullError = true;
                     }
+                }
+                catch (UnauthorizedAccessException e)
+                {
+                    // A source file without read rights is logged and skipped like any other
+                    // unreadable file.
+                    _logError.Add(e.Message);
+                }
+                finally
+                {
+                    // Released on every path, also when writing the entry failed.
+                    if (fileReader != null)
+                        fileReader.Close();
                 }
 
                 // abort Zip operation
@@ -270,12 +295,14 @@ namespace PackageIt
             try
             {
                 // Closing the zip stream writes the remaining archive data. A failure here is
-                // logged rather than thrown, so the completed event still fires.
+                // logged rather than thrown and ends the run with an error, since the archive
+                // is incomplete.
                 zipOutStr.Close();
             }
             catch (IOException e)
             {
                 _logError.Add(e.Message);
+                _zipError = true;
             }
 
             fileWriter.Close();

@@ -12,7 +12,9 @@ namespace PackageIt
     {
         Ok,
         DiskFullError,
-        Canceled
+        Canceled,
+        // The archive could not be written or finished; the error log tells why.
+        Error
     }
 
     public enum ZipArchiveProgressStage

@@ -198,12 +198,17 @@ namespace PackageIt.Tests
             ZipArchive zip = new ZipArchive(ZipPath());
             zip.AddDirectory(Folder("NoSuchFolder"), "");
             zip.AddFile(missingFile, "");
+            // A folder given as a file is denied on open, as a file without read rights is.
+            FileInfo deniedFile = new FileInfo(Folder("Denied").FullName);
+            Folder("Denied").Create();
+            zip.AddFile(deniedFile, "");
             zip.AddFile(new FileInfo(Path.Combine(_temp.FullName, "a.txt")), "");
 
             Assert.Equal(ZipArchiveResult.Ok, Run(zip));
 
             Assert.Equal(new[] { "a.txt" }, ReadZip(ZipPath()).Keys);
-            Assert.Equal(2, zip.GetErrorLog().Count);
+            Assert.Equal(3, zip.GetErrorLog().Count);
+            Assert.Contains(zip.GetErrorLog().Cast<String>(), e => e.Contains(deniedFile.FullName));
             Assert.Contains(zip.GetErrorLog().Cast<String>(), e => e.Contains("NoSuchFolder"));
             Assert.Contains(zip.GetErrorLog().Cast<String>(), e => e.Contains(missingFile.FullName));
         }
@@ -215,10 +220,23 @@ namespace PackageIt.Tests
             ZipArchive zip = new ZipArchive(zipFile);
             zip.AddFile(WriteFile("a.txt", "A"), "");
 
-            Run(zip);
+            Assert.Equal(ZipArchiveResult.Error, Run(zip));
 
             Assert.Contains("Directory Not Found", zip.GetErrorLog()[0]);
             Assert.False(File.Exists(zipFile.FullName));
+        }
+
+        [Fact]
+        public void ZipPathThatCannotBeOpened_EndsWithErrorAndIsLogged()
+        {
+            // A folder in place of the zip file is denied on open, as a read-only target is.
+            DirectoryInfo target = Directory.CreateDirectory(ZipPath().FullName);
+            ZipArchive zip = new ZipArchive(ZipPath());
+            zip.AddFile(WriteFile("a.txt", "A"), "");
+
+            Assert.Equal(ZipArchiveResult.Error, Run(zip));
+
+            Assert.Contains(target.FullName, zip.GetErrorLog()[0]);
         }
 
         [Fact]
