@@ -150,11 +150,8 @@ namespace PackageIt
             ZipArchiveResult result = ZipArchiveResult.Ok;
             // An exception that left DoWork means the archive was not written or not finished.
             if (e.Error != null)
-            {
                 _logError.Add(e.Error.Message);
-                result = ZipArchiveResult.Error;
-            }
-            if (_zipError)
+            if (e.Error != null || _zipError)
                 result = ZipArchiveResult.Error;
             if (_diskfullError)
                 result = ZipArchiveResult.DiskFullError;
