@@ -217,17 +217,17 @@ namespace PackageIt
             zipOutStr.SetLevel(compressionLevel);           // balance speed
 
             Int32 progress = 0;
-            Int32 ii = 0;
+            Int32 fileIndex = 0;
 
             _diskfullError = false;
             foreach (KeyValuePair<String, String> kvp in _filesToArchive)
             {
                 // Progress is taken before the file is written, so it counts finished files.
-                // Example: at ii = 3 of 12 files it reports 25. It never reaches 100 inside the
-                // loop, and with zero files the loop body never runs.
-                progress = Convert.ToInt32((((double)ii) / ((double)_filesToArchive.Count)) * 100);
+                // Example: at fileIndex = 3 of 12 files it reports 25. It never reaches 100
+                // inside the loop, and with zero files the loop body never runs.
+                progress = Convert.ToInt32((((double)fileIndex) / ((double)_filesToArchive.Count)) * 100);
                 
-                zipArchiveStep = new ZipArchiveProgress(progress, ii, _filesToArchive.Count, ZipArchiveProgressStage.Zipping, kvp.Key);
+                zipArchiveStep = new ZipArchiveProgress(progress, fileIndex, _filesToArchive.Count, ZipArchiveProgressStage.Zipping, kvp.Key);
                 _backgroundWorker.ReportProgress(progress, zipArchiveStep);
 
                 // quit processing all the rest of the files
@@ -285,8 +285,8 @@ namespace PackageIt
                     break;
                 }
 
-                // ii advances even when a file failed, so progress still moves forward.
-                ii++;
+                // fileIndex advances even when a file failed, so progress still moves forward.
+                fileIndex++;
             }
 
             try
