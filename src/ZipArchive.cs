@@ -225,7 +225,7 @@ namespace PackageIt
                 // Progress is taken before the file is written, so it counts finished files.
                 // Example: at fileIndex = 3 of 12 files it reports 25. It never reaches 100
                 // inside the loop, and with zero files the loop body never runs.
-                progress = Convert.ToInt32((((double)fileIndex) / ((double)_filesToArchive.Count)) * 100);
+                progress = Convert.ToInt32((((double)fileIndex) / _filesToArchive.Count) * 100);
                 
                 zipArchiveStep = new ZipArchiveProgress(progress, fileIndex, _filesToArchive.Count, ZipArchiveProgressStage.Zipping, kvp.Key);
                 _backgroundWorker.ReportProgress(progress, zipArchiveStep);
