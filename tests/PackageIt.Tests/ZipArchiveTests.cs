@@ -199,16 +199,15 @@ namespace PackageIt.Tests
             zip.AddDirectory(Folder("NoSuchFolder"), "");
             zip.AddFile(missingFile, "");
             // A folder given as a file is denied on open, as a file without read rights is.
-            FileInfo deniedFile = new FileInfo(Folder("Denied").FullName);
-            Folder("Denied").Create();
-            zip.AddFile(deniedFile, "");
+            DirectoryInfo denied = Directory.CreateDirectory(Folder("Denied").FullName);
+            zip.AddFile(new FileInfo(denied.FullName), "");
             zip.AddFile(new FileInfo(Path.Combine(_temp.FullName, "a.txt")), "");
 
             Assert.Equal(ZipArchiveResult.Ok, Run(zip));
 
             Assert.Equal(new[] { "a.txt" }, ReadZip(ZipPath()).Keys);
             Assert.Equal(3, zip.GetErrorLog().Count);
-            Assert.Contains(zip.GetErrorLog().Cast<String>(), e => e.Contains(deniedFile.FullName));
+            Assert.Contains(zip.GetErrorLog().Cast<String>(), e => e.Contains(denied.FullName));
             Assert.Contains(zip.GetErrorLog().Cast<String>(), e => e.Contains("NoSuchFolder"));
             Assert.Contains(zip.GetErrorLog().Cast<String>(), e => e.Contains(missingFile.FullName));
         }
